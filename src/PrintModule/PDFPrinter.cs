@@ -27,7 +27,7 @@ namespace GenericPrinter.PrintModule
                 MagickReadSettings settings = new MagickReadSettings();
                 settings.Density = new Density(300, 300);
                 //Force cache directory to the temporary directory so it work both in server and app
-                MagickAnyCPU.CacheDirectory = Path.GetTempPath();
+                string cacheDirectory = System.IO.Path.GetTempPath();
 
                 using (MagickImageCollection images = new MagickImageCollection())
                 {
@@ -39,7 +39,7 @@ namespace GenericPrinter.PrintModule
                     foreach (MagickImage image in images)
                     {
                         this.RaiseProgressChanged(25 + ((25 * progress) / images.Count));
-                        string generatedFilePath = Path.Combine(MagickAnyCPU.CacheDirectory, UniqueGenerator.GenerateShortUniqueFineName(".png"));
+                        string generatedFilePath = System.IO.Path.Combine(cacheDirectory, UniqueGenerator.GenerateShortUniqueFineName(".png"));
                         image.Write(generatedFilePath);
                         this.GeneratedImages.Add(generatedFilePath);
                         progress++;
