@@ -53,7 +53,7 @@ namespace GenericPrinter
         {
             //Handle file URI if given
             if (path.StartsWith("file:///"))
-                path = path.Substring(8);
+                path = new Uri(path).LocalPath;
             //Task
             Task.Factory.StartNew(() =>
             {
