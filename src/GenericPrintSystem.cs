@@ -118,7 +118,9 @@ namespace GenericPrinter
                 try
                 {
                     //Get printer depending on type
-                    BasePrinter printer = new TicketPrinter(xml, this.ProgressChanged, this.PrintSucceed, this.PrintFailed);
+                    TicketPrinter printer = new TicketPrinter(xml, this.ProgressChanged, this.PrintSucceed, this.PrintFailed);
+                    if (!printer.ProperlyInitialized)
+                        return;
 
                     //Create print document
                     PrintDocument printDoc = new PrintDocument();
