@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+
+using GenericPrinter.Helper;
+using Xunit;
+
+namespace GenericPrinter.Tests
+{
+    [Collection("Printer")]
+    public class PrintObjectTests
+    {
+        private PrintFixture files;
+
+        public PrintObjectTests(PrintFixture files)
+        {
+            this.files = files;
+        }
+
+        [Fact]
+        public void PdfPrintsEveryPageWithProgressRisingTo100()
+        {
+            PrintRecorder recorder = new PrintRecorder();
+            recorder.PrintSystem.PrintObject(this.files.TwoPagePdf);
+            recorder.Wait();
+
+            Assert.Empty(recorder.Failures);
+            Assert.True(recorder.Succeeded);
+            Assert.Equal(recorder.Progress.OrderBy(p => p), recorder.Progress);
+            Assert.Equal(100, recorder.Progress.Last());
+        }
+
+        [Fact]
+        public void LandscapePngPrints()
+        {
+            PrintRecorder recorder = new PrintRecorder();
+            recorder.PrintSystem.PrintObject(this.files.LandscapePng);
+            recorder.Wait();
+
+            Assert.Empty(recorder.Failures);
+            Assert.True(recorder.Succeeded);
+        }
+
+        [Fact]
+        public void FileUriOfPdfWithoutExtensionPrintsAsTyped()
+        {
+            string scan = Path.Combine(this.files.Folder, "scan");
+            File.Copy(this.files.TwoPagePdf, scan, true);
+            PrintRecorder recorder = new PrintRecorder();
+            recorder.PrintSystem.PrintObjectTyped(new Uri(scan).AbsoluteUri, "pdf");
+            recorder.Wait();
+
+            Assert.Empty(recorder.Failures);
+            Assert.True(recorder.Succeeded);
+        }
+
+        [Fact]
+        public void UnknownExtensionFails()
+        {
+            PrintRecorder recorder = new PrintRecorder();
+            recorder.PrintSystem.PrintObject(Path.Combine(this.files.Folder, "notes.txt"));
+            recorder.Wait();
+
+            Assert.Equal(new[] { "Unknow extention to print .txt" }, recorder.Failures);
+            Assert.False(recorder.Succeeded);
+        }
+
+        [Fact]
+        public void MissingPdfFailsToConvert()
+        {
+            PrintRecorder recorder = new PrintRecorder();
+            recorder.PrintSystem.PrintObject(Path.Combine(this.files.Folder, "missing.pdf"));
+            recorder.Wait();
+
+            Assert.StartsWith("Unable to convert PDF", recorder.Failures.First());
+            Assert.False(recorder.Succeeded);
+        }
+
+        [Fact]
+        public void PageImageNamesAreTwentyLettersOfTheAlphabet()
+        {
+            Assert.Matches("^[AZERTYUIOPQSDFGHJKLMWXCVBN]{20}\\.png$", UniqueGenerator.GenerateShortUniqueFineName(".png"));
+        }
+    }
+}
