@@ -76,6 +76,7 @@ namespace GenericPrinter.Tests
         {
             Assert.Equal("<text>a</text><br/><text style=\"Bold\">b</text><br/><text>c</text><br/>",
                 TicketPrinter.FormatTicket("a\nb\nc", "[1]"));
+            Assert.Equal("<text>Fish &amp; chips &lt;2&gt;</text><br/>", TicketPrinter.FormatTicket("Fish & chips <2>"));
             Assert.Equal("", TicketPrinter.FormatTicket(null));
         }
 

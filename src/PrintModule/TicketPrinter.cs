@@ -181,9 +181,9 @@ namespace GenericPrinter.PrintModule
                     break;
                 }
                 if (boldlines.Contains("["+index.ToString()+"]"))
-                    strb.AppendFormat("<text style=\"Bold\">{0}</text><br/>", line);
+                    strb.AppendFormat("<text style=\"Bold\">{0}</text><br/>", System.Security.SecurityElement.Escape(line));
                 else
-                    strb.AppendFormat("<text>{0}</text><br/>", line);
+                    strb.AppendFormat("<text>{0}</text><br/>", System.Security.SecurityElement.Escape(line));
                 index++;
             }
             return strb.ToString();
@@ -328,6 +328,8 @@ namespace GenericPrinter.PrintModule
                 }
 
                 g.DrawString(this.Value, priceFont, drawBrush, x, currentHeight);
+                drawBrush.Dispose();
+                priceFont.Dispose();
 
                 return wh.Height;
 
@@ -398,7 +400,8 @@ namespace GenericPrinter.PrintModule
                     {
                         double rapport = img.Width / (img.Height * 1.0);
                         int w = (int)Math.Ceiling(rapport * this.Height);
-                        img = new Bitmap(img, w, this.Height);
+                        using (Image original = img)
+                            img = new Bitmap(original, w, this.Height);
                     }
 
                     x = Left;
@@ -413,9 +416,12 @@ namespace GenericPrinter.PrintModule
                         x = printer.DefaultPageSettings.PaperSize.Width - img.Width - Right;
                     }
 
-                    g.DrawImage(img, x, currentHeight);
+                    using (img)
+                    {
+                        g.DrawImage(img, x, currentHeight);
 
-                    return img.Height;
+                        return img.Height;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -461,6 +467,7 @@ namespace GenericPrinter.PrintModule
                     currentHeight,
                     printer.DefaultPageSettings.PaperSize.Width - Right,
                     currentHeight);
+                myPen.Dispose();
 
                 return this.Height;
 
@@ -515,6 +522,8 @@ namespace GenericPrinter.PrintModule
                 SizeF wh = g.MeasureString(decode, priceFont);
 
                 g.DrawString(decode, priceFont, drawBrush, 0, currentHeight);
+                drawBrush.Dispose();
+                priceFont.Dispose();
 
                 return wh.Height;
             }
