@@ -65,6 +65,8 @@ namespace GenericPrinter
                     if (type.EndsWith("pdf"))
                     {
                         printer = new PDFPrinter(path, this.ProgressChanged, this.PrintSucceed, this.PrintFailed);
+                        if (((PDFPrinter)printer).GeneratedImages.Count == 0)
+                            return;
                     }
                     else if (type.EndsWith("png") || type.EndsWith("jpg") || type.EndsWith("jpeg"))
                     {
@@ -171,6 +173,8 @@ namespace GenericPrinter
 
                     //Print the document
                     wb.Print();
+
+                    this.PrintSucceed?.Invoke(this, null);
                 };
 
                 //Prepare the control
@@ -178,8 +182,6 @@ namespace GenericPrinter
                 System.Windows.Forms.HtmlDocument doc = wb.Document;
                 doc.Write(string.Empty);
                 wb.DocumentText = html;
-
-                this.PrintSucceed?.Invoke(this, null);
             }
             catch (Exception ex)
             {

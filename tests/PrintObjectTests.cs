@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
 using GenericPrinter.Helper;
+using GenericPrinter.PrintModule;
 using Xunit;
 
 namespace GenericPrinter.Tests
@@ -21,6 +23,8 @@ namespace GenericPrinter.Tests
         public void PdfPrintsEveryPageWithProgressRisingTo100()
         {
             PrintRecorder recorder = new PrintRecorder();
+            HashSet<string> pageImages = new HashSet<string>();
+            recorder.PrintSystem.ProgressChanged += (s, progress) => pageImages.UnionWith(((PDFPrinter)s).GeneratedImages);
             recorder.PrintSystem.PrintObject(this.files.TwoPagePdf);
             recorder.Wait();
 
@@ -28,6 +32,8 @@ namespace GenericPrinter.Tests
             Assert.True(recorder.Succeeded);
             Assert.Equal(recorder.Progress.OrderBy(p => p), recorder.Progress);
             Assert.Equal(100, recorder.Progress.Last());
+            Assert.Equal(2, pageImages.Count);
+            Assert.DoesNotContain(pageImages, File.Exists);
         }
 
         [Fact]
@@ -65,11 +71,16 @@ namespace GenericPrinter.Tests
             Assert.False(recorder.Succeeded);
         }
 
-        [Fact]
-        public void MissingPdfFailsToConvert()
+        [Theory]
+        [InlineData("missing.pdf", null)]
+        [InlineData("damaged.pdf", "%PDF-1.4 damaged")]
+        public void PdfThatCannotBeReadFailsToConvert(string name, string content)
         {
+            string path = Path.Combine(this.files.Folder, name);
+            if (content != null)
+                File.WriteAllText(path, content);
             PrintRecorder recorder = new PrintRecorder();
-            recorder.PrintSystem.PrintObject(Path.Combine(this.files.Folder, "missing.pdf"));
+            recorder.PrintSystem.PrintObject(path);
             recorder.Wait();
 
             Assert.StartsWith("Unable to convert PDF", recorder.Failures.First());

@@ -32,6 +32,8 @@ namespace GenericPrinter.PrintModule
                 using (MagickImageCollection images = new MagickImageCollection())
                 {
                     images.Read(this.Path, settings);
+                    if (images.Count == 0)
+                        throw new InvalidDataException("no page");
 
                     this.RaiseProgressChanged(25);
                     double progress = 1;
@@ -80,6 +82,7 @@ namespace GenericPrinter.PrintModule
                     
 
                     //Remove generated image
+                    File.Delete(path);
                     this.GeneratedImages.RemoveAt(0);
 
                     args.HasMorePages = this.GeneratedImages.Count > 0;
