@@ -180,10 +180,11 @@ namespace GenericPrinter.PrintModule
                 {
                     break;
                 }
+                line = System.Security.SecurityElement.Escape(line);
                 if (boldlines.Contains("["+index.ToString()+"]"))
-                    strb.AppendFormat("<text style=\"Bold\">{0}</text><br/>", System.Security.SecurityElement.Escape(line));
+                    strb.AppendFormat("<text style=\"Bold\">{0}</text><br/>", line);
                 else
-                    strb.AppendFormat("<text>{0}</text><br/>", System.Security.SecurityElement.Escape(line));
+                    strb.AppendFormat("<text>{0}</text><br/>", line);
                 index++;
             }
             return strb.ToString();
