@@ -33,10 +33,10 @@ namespace GenericPrinter.PrintModule
             myXML.XmlResolver = null;
             myXML.LoadXml(content);
             
-            XmlNode priceNode = myXML.SelectSingleNode("ticket");
-            this.CurrentTicket = new Ticket(priceNode);
+            XmlNode ticketNode = myXML.SelectSingleNode("ticket");
+            this.CurrentTicket = new Ticket(ticketNode);
 
-            foreach (XmlNode node in priceNode.ChildNodes)
+            foreach (XmlNode node in ticketNode.ChildNodes)
             {
                 switch (node.Name)
                 {
@@ -313,10 +313,10 @@ namespace GenericPrinter.PrintModule
             public override float Render(PrintDocument printer, Graphics g, float currentHeight)
             {
                 SolidBrush drawBrush = new SolidBrush(System.Drawing.Color.Black);
-                Font priceFont = new Font(Font, Size, FormatedFontStyle);
+                Font textFont = new Font(Font, Size, FormatedFontStyle);
 
                 float x = Left;
-                SizeF wh = g.MeasureString(this.Value, priceFont);
+                SizeF wh = g.MeasureString(this.Value, textFont);
 
                 if (this.Align == "Center")
                 {
@@ -328,9 +328,9 @@ namespace GenericPrinter.PrintModule
                     x = printer.DefaultPageSettings.PaperSize.Width - wh.Width - Right;
                 }
 
-                g.DrawString(this.Value, priceFont, drawBrush, x, currentHeight);
+                g.DrawString(this.Value, textFont, drawBrush, x, currentHeight);
                 drawBrush.Dispose();
-                priceFont.Dispose();
+                textFont.Dispose();
 
                 return wh.Height;
 
@@ -511,7 +511,7 @@ namespace GenericPrinter.PrintModule
             public override float Render(PrintDocument printer, Graphics g, float currentHeight)
             {
                 SolidBrush drawBrush = new SolidBrush(Color.Black);
-                Font priceFont = new Font("Arial", 12, FontStyle.Regular);
+                Font textFont = new Font("Arial", 12, FontStyle.Regular);
 
                 string decode = "";
                 foreach (string cmd in this.Value.Split('|'))
@@ -520,11 +520,11 @@ namespace GenericPrinter.PrintModule
                     decode += Convert.ToChar(value);
                 }
 
-                SizeF wh = g.MeasureString(decode, priceFont);
+                SizeF wh = g.MeasureString(decode, textFont);
 
-                g.DrawString(decode, priceFont, drawBrush, 0, currentHeight);
+                g.DrawString(decode, textFont, drawBrush, 0, currentHeight);
                 drawBrush.Dispose();
-                priceFont.Dispose();
+                textFont.Dispose();
 
                 return wh.Height;
             }
