@@ -193,15 +193,9 @@ namespace GenericPrinter
         {
             try
             {
-                var writable = true;
-                var footerKeyname = "footer";
-                var headerKeyname = "header";
-                var value = (object)"";
-
-
-                var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer\PageSetup", writable);
-                key.SetValue(footerKeyname, value);
-                key.SetValue(headerKeyname, value);
+                var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer\PageSetup", writable: true);
+                key.SetValue("footer", "");
+                key.SetValue("header", "");
                 key.Close();
             }
             catch (Exception)

@@ -43,7 +43,7 @@ namespace GenericPrinter.Helper
             BigInteger baseBigNum = new BigInteger(@base);
 
             // D. estimate the required capacity of the character list
-            int stringLength = (int)Math.Ceiling((double)bytes.Length * 8 / bitsPerSymbol);
+            int stringLength = (int)Math.Ceiling(bytes.Length * 8 / bitsPerSymbol);
             var sb = new List<Char>(stringLength);
 
             // E. Divide the BigInteger built from the Guid bytes repeatedly

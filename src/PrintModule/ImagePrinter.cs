@@ -40,13 +40,13 @@ namespace GenericPrinter.PrintModule
 
         public static void DrawImageInGraphics(System.Drawing.Image image, System.Drawing.Graphics g, System.Drawing.Rectangle bounds)
         {
-            if ((((double)image.Width) / ((double)image.Height)) > (((double)bounds.Width) / ((double)bounds.Height)))
+            if ((double)image.Width / image.Height > (double)bounds.Width / bounds.Height)
             {
-                bounds.Height = (int)((((double)image.Height) / ((double)image.Width)) * (double)bounds.Width);
+                bounds.Height = (int)((double)image.Height / image.Width * bounds.Width);
             }
             else
             {
-                bounds.Width = (int)((((double)image.Width) / ((double)image.Height)) * (double)bounds.Height);
+                bounds.Width = (int)((double)image.Width / image.Height * bounds.Height);
             }
 
             g.DrawImage(image, bounds);
